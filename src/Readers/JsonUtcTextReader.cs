@@ -24,6 +24,10 @@ namespace Evvotor.AspNetCore.Readers {
             {
                 if (Value is DateTime date)
                 {
+                    // A date with an offset is parsed as local time, so it is turned to UTC, not relabelled.
+                    if (date.Kind == DateTimeKind.Local) {
+                        date = date.ToUniversalTime();
+                    }
                     if (adjustToUnixEpoch && date < DateTimeOffset.UnixEpoch.UtcDateTime) {
                         date = DateTimeOffset.UnixEpoch.UtcDateTime;
                     }
