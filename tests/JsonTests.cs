@@ -14,13 +14,22 @@ namespace Evvotor.AspNetCore.Tests {
 
     public class Puppy : Dog { }
 
+    public class Kennel {
+        public Dog Dog { get; set; }
+        public string Owner { get; set; }
+    }
+
     public class JsonTests {
         [Fact]
         public void SkipConverterDropsOnlyDirectSubclassesOfT() {
             var converter = new JsonSkipParametersConverter<Animal>();
             var animals = new Animal[] { new Dog { Name = "dog" }, new Puppy { Name = "puppy" }, new Animal { Name = "animal" } };
             Assert.Equal("[{\"Name\":\"puppy\"},{\"Name\":\"animal\"}]", JsonConvert.SerializeObject(animals, converter));
-            Assert.Null(JsonConvert.DeserializeObject<Dog>("\"dog\"", converter));
+            var kennel = new Kennel { Dog = new Dog { Name = "dog" }, Owner = "ann" };
+            Assert.Equal("{\"Dog\":null,\"Owner\":\"ann\"}", JsonConvert.SerializeObject(kennel, converter));
+            kennel = JsonConvert.DeserializeObject<Kennel>("{\"Dog\":{\"Name\":\"dog\"},\"Owner\":\"ann\"}", converter);
+            Assert.Null(kennel.Dog);
+            Assert.Equal("ann", kennel.Owner);
         }
 
         [Fact]
