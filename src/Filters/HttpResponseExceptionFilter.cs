@@ -1,4 +1,5 @@
 using System;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Net.Http.Headers;
@@ -42,7 +43,7 @@ namespace Evvotor.AspNetCore.Filters {
                 };
             }
             
-            var objectResult = new ObjectResult(value) { StatusCode = 500 };
+            var objectResult = new ObjectResult(value) { StatusCode = StatusCodes.Status500InternalServerError };
             objectResult.ContentTypes.Add(new MediaTypeHeaderValue("application/json"));
             
             context.Result = objectResult;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Evvotor.AspNetCore.Readers;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.Controllers;
@@ -24,7 +25,7 @@ namespace Evvotor.AspNetCore.Filters  {
             if (responseStream != null) {
                 // 204 and 302 replies carry no body worth rewriting, so only the original stream
                 // is put back.
-                if (context.HttpContext.Response.StatusCode != 204 && context.HttpContext.Response.StatusCode != 302) {
+                if (context.HttpContext.Response.StatusCode != StatusCodes.Status204NoContent && context.HttpContext.Response.StatusCode != StatusCodes.Status302Found) {
                     byte[] buffer;
                     using var body = context.HttpContext.Response.Body;
                     body.Seek(0, SeekOrigin.Begin);
@@ -50,7 +51,7 @@ namespace Evvotor.AspNetCore.Filters  {
             }
             else {
                 if (context.HttpContext.Response.ContentType?.StartsWith("application/json") == true 
-                    && context.HttpContext.Response.StatusCode != 204) {
+                    && context.HttpContext.Response.StatusCode != StatusCodes.Status204NoContent) {
                     context.HttpContext.Response.ContentType = AddEncoding(context.HttpContext.Response.ContentType);
                     var body = context.HttpContext.Response.Body;
                     body.Seek(0, SeekOrigin.Begin);
